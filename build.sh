@@ -17,10 +17,11 @@ then
         sed 's/^Types: deb$/Types: deb-src/' /etc/apt/sources.list.d/debian.sources > /etc/apt/sources.list.d/debian-src.sources
     fi
     apt-get update -qq
-    rm -rf .ice && mkdir -p .ice/src .ice/gen
+    rm -rf .ice && mkdir -p .ice/src/gen
     (cd .ice && apt-get source -qq --download-only zeroc-ice)
     tar xJf .ice/zeroc-ice_*.orig.tar.xz -C .ice/src --strip-components=1 ice-3.7.8/csharp/src/Ice ice-3.7.8/slice/Ice
-    slice2cs --ice -I.ice/src/slice --output-dir .ice/gen .ice/src/slice/Ice/*.ice
+    slice2cs --ice -I.ice/src/slice --output-dir .ice/src/gen .ice/src/slice/Ice/*.ice
+    mv .ice/src/gen .ice/gen
 fi
 if [ "${1:-}" = start ]
 then

@@ -12,13 +12,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Pelrivia.AnalysisPlatform.Api.RemoteControl;
-using Pelrivia.Platform.NetworkRemoteControl.Analyzer;
-using AppInfo = Pelrivia.AnalysisPlatform.Api.RemoteControl.AppInfo;
-using RecordingStatus = Pelrivia.AnalysisPlatform.Api.RemoteControl.RecordingStatus;
-using TraceFileInfo = Pelrivia.AnalysisPlatform.Api.RemoteControl.TraceFileInfo;
-using AddMarker = Pelrivia.AnalysisPlatform.Api.RemoteControl.AddMarker;
-using GetMarker = Pelrivia.AnalysisPlatform.Api.RemoteControl.GetMarker;
-using RunningTask = Pelrivia.AnalysisPlatform.Api.RemoteControl.RunningTask;
+using static Pelrivia.AnalysisPlatform.Api.RemoteControl.AnalyzerCommandResult;
+using LogicSignalTransitionType = Pelrivia.Platform.NetworkRemoteControl.Analyzer.LogicSignalTransitionType;
+using MessageSeverity = Pelrivia.Platform.NetworkRemoteControl.Analyzer.MessageSeverity;
 
 namespace Pelrivia.AnalysisPlatform.StandIn
 {
@@ -92,20 +88,25 @@ namespace Pelrivia.AnalysisPlatform.StandIn
 
         List<Item> Children(object item) => item == m_root ? RootItems : ((Item)item).Fields;
 
+        static AnalyzerCommandResult Select(string[] available, string name, Action select)
+        {
+            if (!available.Contains(name))
+            {
+                return Failed;
+            }
+            select();
+            return Success;
+        }
+
         public AnalyzerCommandResult ExitApp()
         {
             ExitRequested.Set();
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
 
         public AnalyzerCommandResult SelectDataSource(string dataSourceUniqueId)
         {
-            if (!AvailableDataSources.Contains(dataSourceUniqueId))
-            {
-                return AnalyzerCommandResult.Failed;
-            }
-            SelectedDataSource = dataSourceUniqueId;
-            return AnalyzerCommandResult.Success;
+            return Select(AvailableDataSources, dataSourceUniqueId, () => SelectedDataSource = dataSourceUniqueId);
         }
 
         public RecordingStatus RecordingStatus => new RecordingStatus
@@ -119,33 +120,33 @@ namespace Pelrivia.AnalysisPlatform.StandIn
         {
             if (m_recording)
             {
-                return AnalyzerCommandResult.IncorrectState;
+                return IncorrectState;
             }
             if (SelectedDataSource == null)
             {
-                return AnalyzerCommandResult.Failed;
+                return Failed;
             }
             Open(new Trace { Start = DateTime.UtcNow, SoftwareVersion = AppInfo.Version, DataSource = SelectedDataSource, UniqueId = Guid.NewGuid().ToString(), RecordingOptions = GetRecordingOptions(false), Overviews = AvailableOverviews.ToDictionary(name => name, name => new List<Item>()) });
             m_recording = true;
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
 
         public AnalyzerCommandResult AbortRecordingAndDiscardTraceFile()
         {
             if (!m_recording)
             {
-                return AnalyzerCommandResult.IncorrectState;
+                return IncorrectState;
             }
             m_recording = false;
             m_trace = null;
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
 
         public AnalyzerCommandResult StopRecordingAndSaveTraceFile(string filename, bool overwrite)
         {
             if (!m_recording)
             {
-                return AnalyzerCommandResult.IncorrectState;
+                return IncorrectState;
             }
             if (File.Exists(filename) && !overwrite)
             {
@@ -155,13 +156,13 @@ namespace Pelrivia.AnalysisPlatform.StandIn
                     throw new InvalidOperationException("User Interaction: the question about overwriting a file is still open");
                 }
                 m_userQuestionOpen = true;
-                return AnalyzerCommandResult.UserInputRequestPending;
+                return UserInputRequestPending;
             }
             m_trace.LengthInPicoseconds = ElapsedPicoseconds;
             File.WriteAllText(filename, JsonSerializer.Serialize(m_trace));
             m_trace.Path = filename;
             m_recording = false;
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
 
         public string GetRecordingOptions(bool relevantOnly)
@@ -174,20 +175,20 @@ namespace Pelrivia.AnalysisPlatform.StandIn
             var pairs = options.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(line => line.Split('=', 2)).ToList();
             if (pairs.Any(pair => pair.Length != 2 || !DefaultRecordingOptions.ContainsKey(pair[0])))
             {
-                return AnalyzerCommandResult.Failed;
+                return Failed;
             }
             pairs.ForEach(pair => m_recordingOptions[pair[0]] = pair[1]);
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
 
         public AnalyzerCommandResult InsertMessage(MessageSeverity severity, string message)
         {
             if (!m_recording)
             {
-                return AnalyzerCommandResult.Failed;
+                return Failed;
             }
             m_trace.Overviews["Messages"].Add(Item.Create(ElapsedPicoseconds, $"{severity}: {message}", message, ("Severity", severity.ToString()), ("Text", message)));
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
 
         public AnalyzerCommandResult StartLoading(string filename)
@@ -196,18 +197,19 @@ namespace Pelrivia.AnalysisPlatform.StandIn
             trace.Path = filename;
             var cancel = m_loadingCancel = new CancellationTokenSource();
             m_loadingPercent = 0;
-            m_loading = Task.Run(() =>
+            m_loading = Task.Run(async () =>
             {
                 for (; m_loadingPercent < 100; m_loadingPercent += 10)
                 {
-                    if (cancel.Token.WaitHandle.WaitOne(40))
+                    await Task.Delay(40);
+                    if (cancel.IsCancellationRequested)
                     {
                         return;
                     }
                 }
                 Open(trace);
             });
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
 
         void Open(Trace trace)
@@ -232,37 +234,37 @@ namespace Pelrivia.AnalysisPlatform.StandIn
         {
             if (m_trace?.Path == null)
             {
-                return AnalyzerCommandResult.IncorrectState;
+                return IncorrectState;
             }
             Open(null);
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
 
         public AnalyzerCommandResult SaveChanges()
         {
             if (m_trace?.Path == null)
             {
-                return AnalyzerCommandResult.IncorrectState;
+                return IncorrectState;
             }
             File.WriteAllText(m_trace.Path, JsonSerializer.Serialize(m_trace));
             IsModified = false;
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
 
         public AnalyzerCommandResult AddMarkerOnSelectedOverviewItem(AddMarker marker)
         {
-            return SelectedOverviewItem is Item selected ? AddMarkerAtTime(selected.Time, marker) : AnalyzerCommandResult.Failed;
+            return SelectedOverviewItem is Item selected ? AddMarkerAtTime(selected.Time, marker) : Failed;
         }
 
         public AnalyzerCommandResult AddMarkerAtTime(long timeInPicoseconds, AddMarker marker)
         {
             if (m_trace == null)
             {
-                return AnalyzerCommandResult.IncorrectState;
+                return IncorrectState;
             }
             m_trace.Markers.Add(new GetMarker { Color = marker.Color, Text = marker.Text, Time = timeInPicoseconds });
             IsModified = true;
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
 
         public IEnumerable<GetMarker> GetMarkers()
@@ -274,31 +276,21 @@ namespace Pelrivia.AnalysisPlatform.StandIn
         {
             if (!ExportFormats.TryGetValue(exportName, out var format) || exportOptions.Keys.Any(name => name != "Separator"))
             {
-                return AnalyzerCommandResult.Failed;
+                return Failed;
             }
             var separator = exportOptions.GetValueOrDefault("Separator", ",");
             File.WriteAllLines(outputFilename, RootItems.Select(item => string.Format(format, item.Time, item.Description, separator)));
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
 
         public AnalyzerCommandResult SelectOverview(string overviewName)
         {
-            if (!AvailableOverviews.Contains(overviewName))
-            {
-                return AnalyzerCommandResult.Failed;
-            }
-            SelectedOverview = overviewName;
-            return AnalyzerCommandResult.Success;
+            return Select(AvailableOverviews, overviewName, () => SelectedOverview = overviewName);
         }
 
         public AnalyzerCommandResult SelectProtocolLayer(string protocolLayerName)
         {
-            if (!AvailableProtocolLayers.Contains(protocolLayerName))
-            {
-                return AnalyzerCommandResult.Failed;
-            }
-            SelectedProtocolLayer = protocolLayerName;
-            return AnalyzerCommandResult.Success;
+            return Select(AvailableProtocolLayers, protocolLayerName, () => SelectedProtocolLayer = protocolLayerName);
         }
 
         public AnalyzerCommandResult SetOverviewQuery(string query)
@@ -306,11 +298,11 @@ namespace Pelrivia.AnalysisPlatform.StandIn
             try
             {
                 m_query = string.IsNullOrEmpty(query) ? null : new Regex(query);
-                return AnalyzerCommandResult.Success;
+                return Success;
             }
             catch (ArgumentException)
             {
-                return AnalyzerCommandResult.Failed;
+                return Failed;
             }
         }
 
@@ -332,9 +324,8 @@ namespace Pelrivia.AnalysisPlatform.StandIn
         public object GetOverviewItemChild(object item, int childIndex) => Children(item)[childIndex];
 
         /// <summary>
-        /// The given children are at depth 1. An item is found when its description holds one of
-        /// the description filters, and it has a field whose name is one of the field name
-        /// filters and whose value holds one of the field value filters; an empty filter passes all.
+        /// Searches the given children (depth 1) and their fields down to maxDepth; an empty filter
+        /// passes every item.
         /// </summary>
         public object[] SearchOverviewItems(object item, int childIndex, int childCount, int maxDepth, string[] descriptionFilters, string[] fieldNameFilters, string[] fieldValueFilters)
         {
@@ -348,7 +339,7 @@ namespace Pelrivia.AnalysisPlatform.StandIn
         public AnalyzerCommandResult SelectOverviewItem(object item)
         {
             SelectedOverviewItem = item;
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
 
         long TraceLengthInPicoseconds => m_trace == null ? -1 : m_recording ? ElapsedPicoseconds : m_trace.LengthInPicoseconds;
@@ -356,7 +347,7 @@ namespace Pelrivia.AnalysisPlatform.StandIn
         public AnalyzerCommandResult GetLogicSignalsState(long timeInPicoseconds, out ushort logicSignalsState)
         {
             logicSignalsState = (ushort)(timeInPicoseconds / PicosecondsPerMicrosecond);
-            return timeInPicoseconds >= 0 && timeInPicoseconds <= TraceLengthInPicoseconds ? AnalyzerCommandResult.Success : AnalyzerCommandResult.Failed;
+            return timeInPicoseconds >= 0 && timeInPicoseconds <= TraceLengthInPicoseconds ? Success : Failed;
         }
 
         public AnalyzerCommandResult FindLogicSignalsTransition(long fromTimeInPicoseconds, long toTimeInPicoseconds, ushort signalsMask, LogicSignalTransitionType transitionType, out ushort foundLogicSignalsState, out long foundTimeInPicoseconds)
@@ -365,7 +356,7 @@ namespace Pelrivia.AnalysisPlatform.StandIn
             foundTimeInPicoseconds = 0;
             if (fromTimeInPicoseconds < 0 || toTimeInPicoseconds > TraceLengthInPicoseconds)
             {
-                return AnalyzerCommandResult.Failed;
+                return Failed;
             }
             // The lines change only on whole microseconds.
             for (long step = fromTimeInPicoseconds / PicosecondsPerMicrosecond + 1; step * PicosecondsPerMicrosecond <= toTimeInPicoseconds; ++step)
@@ -376,28 +367,13 @@ namespace Pelrivia.AnalysisPlatform.StandIn
                 {
                     foundLogicSignalsState = (ushort)after;
                     foundTimeInPicoseconds = step * PicosecondsPerMicrosecond;
-                    return AnalyzerCommandResult.Success;
+                    return Success;
                 }
             }
-            return AnalyzerCommandResult.Failed;
+            return Failed;
         }
 
-        public IEnumerable<RunningTask> RunningTasks
-        {
-            get
-            {
-                var tasks = new List<RunningTask>();
-                if (m_recording)
-                {
-                    tasks.Add(new RunningTask { Name = "Recording" });
-                }
-                if (IsLoading)
-                {
-                    tasks.Add(new RunningTask { Name = "Loading", ProgressPercent = m_loadingPercent, ProgressApplicable = true });
-                }
-                return tasks;
-            }
-        }
+        public IEnumerable<RunningTask> RunningTasks => new[] { new RunningTask { Name = "Recording" }, new RunningTask { Name = "Loading", ProgressPercent = m_loadingPercent, ProgressApplicable = true } }.Where(task => task.Name == "Recording" ? m_recording : IsLoading).ToList();
 
         public AnalyzerCommandResult AbortRunningTask(string name)
         {
@@ -409,9 +385,9 @@ namespace Pelrivia.AnalysisPlatform.StandIn
             {
                 m_loadingCancel.Cancel();
                 m_loading.Wait();
-                return AnalyzerCommandResult.Success;
+                return Success;
             }
-            return AnalyzerCommandResult.Failed;
+            return Failed;
         }
 
         public byte[] GetSettings() => m_settings;
@@ -419,32 +395,32 @@ namespace Pelrivia.AnalysisPlatform.StandIn
         public AnalyzerCommandResult ConfigureSettings(byte[] settings)
         {
             m_settings = settings;
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
 
         public AnalyzerCommandResult CancelUserInteraction()
         {
             if (!m_userQuestionOpen)
             {
-                return AnalyzerCommandResult.IncorrectState;
+                return IncorrectState;
             }
             m_userQuestionOpen = false;
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
 
         public AnalyzerCommandResult InsertComment(string comment, string overviewName)
         {
             if (m_trace == null)
             {
-                return AnalyzerCommandResult.IncorrectState;
+                return IncorrectState;
             }
             if (!m_trace.Overviews.TryGetValue(overviewName, out var items))
             {
-                return AnalyzerCommandResult.Failed;
+                return Failed;
             }
             items.Add(Item.Create(m_recording ? ElapsedPicoseconds : 0, "Comment: " + comment, comment, ("Text", comment)));
             IsModified = true;
-            return AnalyzerCommandResult.Success;
+            return Success;
         }
     }
 }
