@@ -334,14 +334,15 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
             Assert.Equal(new[] { 1, 2 }, m_remote.GetOverviewItemChildren(0, 0, 2));
             Assert.Equal(new[] { 3 }, m_remote.SearchOverviewItems(0, 0, 2, 1, new[] { "two" }, None, None));
             Assert.Equal(4, m_remote.GetOverviewItemChild(0, 0));
-            Action[] releases = { () => m_remote.SelectOverview("Messages"), () => m_remote.CloseTraceFile(), () => m_remote.StartLoading(path), () => m_remote.StartRecording() };
+            Action[] releases = { () => m_remote.ReleaseAllOverviewItemHandles(), () => m_remote.SelectOverview("Messages"), () => m_remote.CloseTraceFile(), () => m_remote.StartLoading(path), () => m_remote.StartRecording() };
             foreach (var release in releases)
             {
                 while (m_remote.IsLoading())
                 {
                     Thread.Sleep(20);
                 }
-                m_remote.GetOverviewItemChildren(0, 0, m_remote.GetOverviewItemChildCount(0));
+                Record("one");
+                m_remote.GetOverviewItemChild(0, 0);
                 release();
                 Fails<OperationFailed>("Invalid item handle", () => m_remote.GetOverviewItemDescription(1));
             }
