@@ -21,9 +21,9 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Analyzer
         /// </summary>
         readonly List<object> m_itemHandles = new List<object>(10240) { null };
 
-        public AnalyzerRemoteControlServant(IAnalyzerCommands control)
+        public AnalyzerRemoteControlServant(IAnalyzerCommands commands)
         {
-            m_commands = control;
+            m_commands = commands;
         }
 
         public override AppInfo GetAppInfo(Ice.Current current = null)
@@ -216,7 +216,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Analyzer
             return HandleReturn(() => m_commands.SelectedProtocolLayer);
         }
 
-        public override void SelectProtocolLayer(string protocolLayerName, Ice.Current current__)
+        public override void SelectProtocolLayer(string protocolLayerName, Ice.Current current = null)
         {
             HandleResult(() => m_commands.SelectProtocolLayer(protocolLayerName), failedDescription: "Protocol layer not found");
         }
@@ -582,7 +582,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Analyzer
             return FindItemHandle(selectedRecord);
         }
 
-        public override void GetLogicSignalsState(long timeInPicoseconds, out int logicSignalsState, Ice.Current current__)
+        public override void GetLogicSignalsState(long timeInPicoseconds, out int logicSignalsState, Ice.Current current = null)
         {
             // The analyzer reports 16-bit signal states. They are widened to int because that is
             // what the remote interface uses.
@@ -593,7 +593,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Analyzer
             logicSignalsState = rawLogicSignalsState;
         }
 
-        public override void FindLogicSignalsTransition(long fromTimeInPicoseconds, long toTimeInPicoseconds, int signalsMask, LogicSignalTransitionType transitionType, out int foundLogicSignalsState, out long foundTimeInPicoseconds, Ice.Current current__)
+        public override void FindLogicSignalsTransition(long fromTimeInPicoseconds, long toTimeInPicoseconds, int signalsMask, LogicSignalTransitionType transitionType, out int foundLogicSignalsState, out long foundTimeInPicoseconds, Ice.Current current = null)
         {
             ushort localFoundLogicSignalsState = 0;
             long localFoundTimeInPicoseconds = 0;
