@@ -62,28 +62,28 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J01_ServesTheAnalyzerUnderItsIdentity()
+        public void ServesTheAnalyzerUnderItsIdentity()
         {
             Assert.NotNull(m_remote);
             Assert.Throws<Ice.ObjectNotExistException>(() => m_client.stringToProxy("Other:" + m_plugin.Endpoints).ice_ping());
         }
 
         [Fact]
-        public void J02_AppInfo()
+        public void AppInfo()
         {
             var info = m_remote.GetAppInfo();
             Assert.Equal(("StandInAnalyzer", ".trace", false), (info.Id, info.FileExt, info.Interactive));
         }
 
         [Fact]
-        public void J03_ExitApp()
+        public void ExitApp()
         {
             m_remote.ExitApp();
             Assert.True(m_analyzer.ExitRequested.IsSet);
         }
 
         [Fact]
-        public void J04_DataSources()
+        public void DataSources()
         {
             Assert.Contains("Simulator B", m_remote.GetAvailableDataSources());
             m_remote.SelectDataSource("Simulator B");
@@ -92,7 +92,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J05_Recording()
+        public void Recording()
         {
             Fails<OperationFailed>("Failed to start recording", () => m_remote.StartRecording());
             m_remote.SelectDataSource("Simulator A");
@@ -112,7 +112,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J06_RecordingOptions()
+        public void RecordingOptions()
         {
             m_remote.ConfigureRecordingOptions("Speed=High");
             Assert.Equal("Speed=High", m_remote.GetRecordingOptions(true));
@@ -122,7 +122,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J07_InsertMessage()
+        public void InsertMessage()
         {
             Fails<OperationFailed>("Must be recording", () => m_remote.InsertMessage(MessageSeverity.Error, "lost"));
             Record("one", "two");
@@ -130,7 +130,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J08_LoadTraceFile()
+        public void LoadTraceFile()
         {
             Assert.Throws<FileSystemError>(() => m_remote.StartLoading(Path.Combine(m_folder, "missing.json")));
             var path = Record("one", "two");
@@ -145,7 +145,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J09_TraceFileInfoAndClose()
+        public void TraceFileInfoAndClose()
         {
             Assert.Equal("", m_remote.GetTraceFileInfo().Path);
             var path = Record();
@@ -159,7 +159,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J10_Changes()
+        public void Changes()
         {
             Fails<IncorrectState>("Unexpected state", () => m_remote.SaveChanges());
             var path = Record();
@@ -172,7 +172,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J11_Markers()
+        public void Markers()
         {
             Record("one", "two");
             Fails<OperationFailed>("Failed", () => m_remote.AddMarkerOnSelectedOverviewItem(new AddMarker("none", "Red")));
@@ -184,7 +184,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J12_Export()
+        public void Export()
         {
             Record("one", "two");
             var file = Path.Combine(m_folder, "export.csv");
@@ -197,7 +197,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J13_Overviews()
+        public void Overviews()
         {
             Record("one");
             m_remote.InsertComment("note", "Comments");
@@ -209,7 +209,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J14_ProtocolLayers()
+        public void ProtocolLayers()
         {
             Assert.Contains("Link", m_remote.GetAvailableProtocolLayers());
             m_remote.SelectProtocolLayer("Link");
@@ -218,7 +218,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J15_OverviewQuery()
+        public void OverviewQuery()
         {
             Record("alpha", "beta", "alpine");
             m_remote.SetOverviewQuery("^Info: al");
@@ -228,7 +228,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J16_BrowseItems()
+        public void BrowseItems()
         {
             Record("one", "two");
             var items = m_remote.GetOverviewItemChildren(0, 0, 2);
@@ -243,7 +243,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J17_SearchItems()
+        public void SearchItems()
         {
             Record("alpha", "beta", "gamma");
             Assert.Equal(new[] { "Info: beta" }, m_remote.GetOverviewItemsDescription(m_remote.SearchOverviewItems(0, 0, 3, 1, new[] { "b" }, None, None)));
@@ -252,7 +252,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J18_SelectedItem()
+        public void SelectedItem()
         {
             Record("one", "two");
             Assert.Equal(0, m_remote.GetSelectedOverviewItem());
@@ -262,7 +262,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J19_LogicSignals()
+        public void LogicSignals()
         {
             Record("one", "two");
             m_remote.GetLogicSignalsState(5000000, out var state);
@@ -275,7 +275,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J20_RunningTasks()
+        public void RunningTasks()
         {
             var path = Record();
             m_remote.StartRecording();
@@ -291,14 +291,14 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J21_Settings()
+        public void Settings()
         {
             m_remote.ConfigureSettings(new byte[] { 1, 2, 3 });
             Assert.Equal(new byte[] { 1, 2, 3 }, m_remote.GetSettings());
         }
 
         [Fact]
-        public void J22_UserInteraction()
+        public void UserInteraction()
         {
             var path = Record();
             m_remote.StartRecording();
@@ -310,7 +310,7 @@ namespace Pelrivia.Platform.NetworkRemoteControl.Tests
         }
 
         [Fact]
-        public void J23_Comments()
+        public void Comments()
         {
             Fails<IncorrectState>("Unexpected state", () => m_remote.InsertComment("early", "Messages"));
             Record("one");
